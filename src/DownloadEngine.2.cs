@@ -288,7 +288,7 @@ namespace Zalroren.Downloader
         { try { return new FileStream(path, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None, BufferSize, true); } catch(IOException) { throw new DownloadEngineException("disk_write_failed"); } catch(UnauthorizedAccessException) { throw new DownloadEngineException("disk_write_failed"); } }
         private static void Report(IProgress<DownloadProgress> reporter, long done, long total, int files, int count, string name, string phase, long received = 0)
         { if (reporter != null) reporter.Report(new DownloadProgress { completedBytes = done, totalBytes = total, receivedBytes = received, completedFiles = files, totalFiles = count, currentFile = name, phase = phase }); }
-        private static ReleaseManifest Freeze(ReleaseManifest m)
+        internal static ReleaseManifest Freeze(ReleaseManifest m)
         {
             // Schema must be 1, and there must be 1 to 65536 files, at most 4096 directories, and
             // a version of 1 to 200 characters with no control characters.
@@ -333,7 +333,7 @@ namespace Zalroren.Downloader
         }
         private static void AssertCurrent(ReleaseManifest m, ReleaseManifest snapshot, int index, bool checkDirectories) { AssertHeader(m, snapshot, checkDirectories); AssertFile(m, snapshot, index); }
         private static void AssertSame(ReleaseManifest m, ReleaseManifest snapshot) { AssertHeader(m, snapshot, true); for (int i = 0; i < snapshot.files.Length; i++) AssertFile(m, snapshot, i); }
-        private static bool Relative(string path)
+        internal static bool Relative(string path)
         {
             // Manifest paths use '/', never start with it and contain no backslash. Up to 32
             // segments are allowed, and none may start with ".zalroren", which is kept for the cache
