@@ -1,9 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Runtime.ExceptionServices;
-using System.IO.Compression;
-using System.Net.Http;
-using System.Security.Cryptography;
 using System.Linq;
 
 namespace Zalroren.Downloader
