@@ -16,6 +16,7 @@ namespace Zalroren.Downloader
     {
         private const int BufferSize = 65536;
         private const int MaximumExpiredRetries = 2;
+        private const int MaximumRedirects = 5;
         private const int MaximumFiles = 65536;
         private const int MaximumDirectories = 4096;
         private const int BodyIdleTimeoutSeconds = 30;
@@ -446,7 +447,7 @@ namespace Zalroren.Downloader
         {
             // Up to six requests, so at most five redirects are followed. A redirect on the last
             // request throws.
-            for (int redirects = 0; redirects <= MaximumExpiredRetries + 3; redirects++)
+            for (int redirects = 0; redirects <= MaximumRedirects; redirects++)
             {
                 HttpResponseMessage response;
                 using (var request = new HttpRequestMessage(HttpMethod.Get, url))
@@ -464,7 +465,7 @@ namespace Zalroren.Downloader
                 int status = (int)response.StatusCode;
                 if (status != 301 && status != 302 && status != 303 && status != 307 && status != 308) return response;
                 Uri location = response.Headers.Location; response.Dispose();
-                if (location == null || redirects == MaximumExpiredRetries + 3) throw new DownloadEngineException("redirect_invalid");
+                if (location == null || redirects == MaximumRedirects) throw new DownloadEngineException("redirect_invalid");
                 // A relative Location is resolved against the current URL, then checked like the
                 // first one.
                 url = ValidateUrl(location.IsAbsoluteUri ? location.AbsoluteUri : new Uri(url, location).AbsoluteUri);
