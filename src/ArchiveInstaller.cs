@@ -151,10 +151,10 @@ namespace Zalroren.Downloader
                 // A file sitting where a needed directory goes blocks the install.
                 if (File.Exists(Target(root, d))) throw new DownloadEngineException("path_conflict");
             }
-            long missing = 0; string target;
+            long missing = 0;
             foreach (var f in manifest.files)
             {
-                cancel.ThrowIfCancellationRequested(); target = Target(root, f.name);
+                cancel.ThrowIfCancellationRequested(); string target = Target(root, f.name);
                 if (Directory.Exists(target)) throw new DownloadEngineException("path_conflict");
                 // A present file that differs is never overwritten; one that matches needs no
                 // space.
@@ -170,11 +170,11 @@ namespace Zalroren.Downloader
             string root = Path.GetFullPath(installRoot); NoReparse(root); NoReparse(downloadRoot);
             long missing = MissingContent(manifest, root, cancel);
             var pkg = manifest.package.file;
-            string dir = Target(Path.GetFullPath(downloadRoot), pkg.name);
-            if (Directory.Exists(dir)) throw new DownloadEngineException("path_conflict");
+            string archive = Target(Path.GetFullPath(downloadRoot), pkg.name);
+            if (Directory.Exists(archive)) throw new DownloadEngineException("path_conflict");
             // If the package is already fully downloaded and matches, only the space for
             // extraction counts.
-            if (Matches(dir, pkg, cancel)) return missing;
+            if (Matches(archive, pkg, cancel)) return missing;
             string part = DownloadEngine.PartPath(Path.Combine(downloadRoot, ".zalroren") + Path.DirectorySeparatorChar, manifest.version, pkg);
             NoReparse(part); long alreadyPartial = File.Exists(part) ? new FileInfo(part).Length : 0;
             // A partial file larger than the package cannot be resumed.
@@ -225,11 +225,11 @@ namespace Zalroren.Downloader
                     var names = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
                     var entries = new Dictionary<string, ZipArchiveEntry>(StringComparer.Ordinal);
                     var observedDirs = new HashSet<string>(StringComparer.Ordinal);
-                    long observedTotal = 0; string fullName;
+                    long observedTotal = 0;
                     foreach (var entry in zip.Entries)
                     {
                         cancel.ThrowIfCancellationRequested();
-                        fullName = entry.FullName;
+                        string fullName = entry.FullName;
                         if (!fullName.StartsWith(root, StringComparison.Ordinal) || !names.Add(fullName))
                             throw new InvalidDataException("Unexpected or duplicate archive entry.");
                         // A link is never materialized below, so an archive link is a malformed update package.

@@ -93,13 +93,13 @@ namespace Zalroren.Downloader
                             string existing = await HashFile(path, cancel).ConfigureAwait(false); AssertCurrent(m, frozen, i, true);
                             if (string.Equals(existing, f.sha256, StringComparison.OrdinalIgnoreCase)) { verified.Add(f.name); completed = checked(completed + f.size); done++; report(completed, "verified"); continue; }
                         }
-                        string part = PartPath(cache, frozen.version, f); NoReparse(part); long pn = File.Exists(part) ? new FileInfo(part).Length : 0; if (pn > f.size) throw new DownloadEngineException("range_invalid");
+                        string part = PartPath(cache, frozen.version, f); NoReparse(part); long partLength = File.Exists(part) ? new FileInfo(part).Length : 0; if (partLength > f.size) throw new DownloadEngineException("range_invalid");
                         // The same full-length hash check as in the download pass, done here so
                         // the space estimate counts a bad part as needing the whole file.
-                        if (pn == f.size && pn > 0 && !string.Equals(await HashFile(part, cancel).ConfigureAwait(false), f.sha256, StringComparison.OrdinalIgnoreCase)) { using (var reset = OpenPart(part)) reset.SetLength(0); pn = 0; }
+                        if (partLength == f.size && partLength > 0 && !string.Equals(await HashFile(part, cancel).ConfigureAwait(false), f.sha256, StringComparison.OrdinalIgnoreCase)) { using (var reset = OpenPart(part)) reset.SetLength(0); partLength = 0; }
                         // Only the bytes still missing count. Example: size 100 with a 40-byte
                         // part adds 60.
-                        spaceNeed = checked(spaceNeed + f.size - pn);
+                        spaceNeed = checked(spaceNeed + f.size - partLength);
                     }
                     // The free-space check uses the total from the first pass, before any download
                     // starts.
@@ -115,14 +115,14 @@ namespace Zalroren.Downloader
                             // The stream is closed before hashing because OpenPart takes
                             // FileShare.None. A full-length part with the wrong hash is truncated
                             // and downloaded again.
-                            if (fs.Length == f.size && f.size > 0) { fs.Dispose(); string c = await HashFile(part, cancel).ConfigureAwait(false); if (!string.Equals(c, f.sha256, StringComparison.OrdinalIgnoreCase)) { using (var fr = OpenPart(part)) fr.SetLength(0); } }
+                            if (fs.Length == f.size && f.size > 0) { fs.Dispose(); string hash = await HashFile(part, cancel).ConfigureAwait(false); if (!string.Equals(hash, f.sha256, StringComparison.OrdinalIgnoreCase)) { using (var fr = OpenPart(part)) fr.SetLength(0); } }
                         }
-                        int expired = 0; int retry = 0; TimeSpan delay;
+                        int expired = 0; int retry = 0;
                         // The part file's length on disk is the only resume state. It is re-read
                         // on every pass instead of being kept in a variable.
                         while (new FileInfo(part).Length < f.size)
                         {
-                            delay = TimeSpan.FromSeconds(1 << retry); bool wait = false;
+                            TimeSpan delay = TimeSpan.FromSeconds(1 << retry); bool wait = false;
                             try
                             {
                                 // Space is checked again before each attempt, only for the bytes
@@ -196,7 +196,7 @@ namespace Zalroren.Downloader
                                                 start = 0;
                                                 report(checked(completed + start), "restarting");
                                             }
-                                            output.Position = start; var buffer = new byte[BufferSize]; long boundary = 0;
+                                            output.Position = start; var buffer = new byte[BufferSize]; long bodyRead = 0;
                                             report(checked(completed + start), "downloading");
                                             while (true)
                                             {
@@ -212,16 +212,16 @@ namespace Zalroren.Downloader
                                                 finally { bodyIdle.CancelAfter(Timeout.InfiniteTimeSpan); }
                                                 BodyStopped(cancel, bodyIdle.Token);
                                                 if (n == 0) break;
-                                                // Written as a subtraction so that boundary + n
+                                                // Written as a subtraction so that bodyRead + n
                                                 // cannot overflow. It throws before writing if this
                                                 // read would go past the announced body length.
-                                                // Example: responseBytes 100, boundary 90, n 20
+                                                // Example: responseBytes 100, bodyRead 90, n 20
                                                 // gives 90 > 80, so it throws.
-                                                if (boundary > responseBytes - n) throw new DownloadEngineException("response_oversized");
+                                                if (bodyRead > responseBytes - n) throw new DownloadEngineException("response_oversized");
                                                 try { await output.WriteAsync(buffer, 0, n, cancel).ConfigureAwait(false); }
                                                 catch (OperationCanceledException) { throw; }
                                                 catch (Exception x) when (x is IOException || x is UnauthorizedAccessException) { throw new DownloadEngineException("disk_write_failed"); }
-                                                boundary = checked(boundary + n); receivedNetwork = checked(receivedNetwork + n);
+                                                bodyRead = checked(bodyRead + n); receivedNetwork = checked(receivedNetwork + n);
                                                 report(checked(completed + output.Position), "downloading");
                                             }
                                             // Flushed to disk because the part's length becomes
@@ -230,7 +230,7 @@ namespace Zalroren.Downloader
                                             // A short body is kept in the part file and is
                                             // retryable, so the next attempt resumes from the
                                             // part's length.
-                                            if (boundary != responseBytes) throw new DownloadEngineException("network_interrupted");
+                                            if (bodyRead != responseBytes) throw new DownloadEngineException("network_interrupted");
                                         }
                                     }
                                 }
@@ -392,8 +392,8 @@ namespace Zalroren.Downloader
         {
             // Walks from the path up to the drive root. Each part that exists must not be a
             // reparse point, and parts that do not exist yet are skipped.
-            string l = Path.GetFullPath(path), x = Path.GetPathRoot(l); l = l.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar); if (l.Length < x.Length) l = x;
-            while (!string.IsNullOrEmpty(l)) { if (File.Exists(l) || Directory.Exists(l)) if ((File.GetAttributes(l) & FileAttributes.ReparsePoint) != 0) throw new DownloadEngineException("unsafe_path"); var parent = Directory.GetParent(l); l = parent == null ? null : parent.FullName; }
+            string current = Path.GetFullPath(path), pathRoot = Path.GetPathRoot(current); current = current.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar); if (current.Length < pathRoot.Length) current = pathRoot;
+            while (!string.IsNullOrEmpty(current)) { if (File.Exists(current) || Directory.Exists(current)) if ((File.GetAttributes(current) & FileAttributes.ReparsePoint) != 0) throw new DownloadEngineException("unsafe_path"); var parent = Directory.GetParent(current); current = parent == null ? null : parent.FullName; }
         }
         /// <summary>
         /// The cache key covers version, file_id, the lower-cased hash and name. A part from a
